@@ -1,0 +1,28 @@
+namespace bralavo {
+	public partial class PermissionsList : AccessList 
+    {
+		internal unsafe PermissionsList(Win32 ._ACL* pAcl ) : base(pAcl,true) {}
+		public override unsafe object Clone() {
+			// The constructor copies m_pAcl, so the clone owns separate memory and has no change
+			// handler.
+			PermissionsList p = new PermissionsList(m_pAcl);
+			return p;
+		}
+		/// <summary>
+		/// Wrapper taking fields from an entry; the entry's Type is not passed.
+		/// </summary>
+		public void GrantAccess(AccessEntry ace )
+        {
+			GrantAccess(ace.Trustee,ace.Rights,ace.Inheritance);
+		}
+		public void SetAccess(AccessEntry ace )
+        {
+			SetAccess(ace.Trustee,ace.Rights,ace.Inheritance);
+		}
+		public void DenyAccess(AccessEntry ace )
+        {
+			DenyAccess(ace.Trustee,ace.Rights,ace.Inheritance);
+		}
+
+	}//class
+}//namespace
