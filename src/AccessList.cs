@@ -118,5 +118,50 @@ namespace bralavo {
 			inhFromParent = false;
 			Commit();
 		}
+		public virtual unsafe int Count { get { return ( m_pAcl == null ) ? 0 : m_pAcl->AceCount; } }
+		public virtual unsafe AccessEntry this[int index ] 
+        {
+			get {
+				void* ace = null;
+				if(index < 0 || index >= Count ) {
+					throw new ArgumentOutOfRangeException("index");
+				}
+				Module.GetAce(m_pAcl,(uint) index,&ace);
+				return new AccessEntry((Win32 ._ACCESS_ALLOWED_ACE*) ace);
+			}
+		}
+		internal void CheckInheritance() 
+        {
+			inhFromParent = false;
+			for(int i = 0 ; i < Count ; i++ ) {
+				if(this[ i ].IsInherited ) {
+					inhFromParent = true;
+				}
+			}
+		}
+		/// <summary>
+		/// Merges one entry into the list by SetEntriesInAclA's rule for mode, then commits.
+		/// </summary>
+		internal unsafe void SetEntry(WindowsUser trustee , AccessRights rights , AceInheritanceFlags inheritance , int mode ) 
+        {
+			Win32 ._EXPLICIT_ACCESS_A ea = new Win32 ._EXPLICIT_ACCESS_A();
+			ea.grfAccessPermissions = (uint) rights;
+			ea.grfAccessMode = mode;
+			ea.grfInheritance = (uint) inheritance;
+			Module.BuildTrusteeWithSidA(&ea.Trustee,trustee.m_pSid);
+			AclBuffer newAcl;
+			Module.AclBuffer_Construct(&newAcl,0);
+			try {
+				uint rslt = Module.SetEntriesInAclA(1,&ea,m_pAcl,Module.AclBuffer_Address(&newAcl));
+				if(rslt != 0 ) {
+					throw new System.ComponentModel.Win32Exception((int)rslt);
+				}
+				Assign(Module.AclBuffer_Get(&newAcl));
+			}
+			finally {
+				Module.AclBuffer_Destroy(&newAcl);
+			}
+			Commit();
+		}
 	}//class
 }//namespace

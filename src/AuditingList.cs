@@ -19,5 +19,13 @@ namespace bralavo {
         {
 			SetAuditFailure(ace.Trustee,ace.Rights,ace.Inheritance);
 		}
+		public void SetAuditSuccess(WindowsUser trustee , AccessRights rights , AceInheritanceFlags inheritance )
+        {
+			SetEntry(trustee,rights,inheritance,Win32.SET_AUDIT_SUCCESS);
+		}
+		public void SetAuditFailure(WindowsUser trustee , AccessRights rights , AceInheritanceFlags inheritance )
+        {
+			SetEntry(trustee,rights,inheritance,Win32.SET_AUDIT_FAILURE);
+		}
 	}//class
 }//namespace

@@ -23,6 +23,18 @@ namespace bralavo {
         {
 			DenyAccess(ace.Trustee,ace.Rights,ace.Inheritance);
 		}
+		public void GrantAccess(WindowsUser trustee , AccessRights rights , AceInheritanceFlags inheritance )
+        {
+			SetEntry(trustee,rights,inheritance,Win32.GRANT_ACCESS);
+		}
+		public void SetAccess(WindowsUser trustee , AccessRights rights , AceInheritanceFlags inheritance )
+        {
+			SetEntry(trustee,rights,inheritance,Win32.SET_ACCESS);
+		}
+		public void DenyAccess(WindowsUser trustee , AccessRights rights , AceInheritanceFlags inheritance )
+        {
+			SetEntry(trustee,rights,inheritance,Win32.DENY_ACCESS);
+		}
 
 	}//class
 }//namespace

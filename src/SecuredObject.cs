@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace bralavo {
 	public class SecuredObject : ICloneable 
@@ -31,15 +32,104 @@ namespace bralavo {
 			objHandle = hObject;
 			objType = ObjectType ;
 		}
+		public unsafe SecuredObject(string name , SecuredObjectType ObjectType ) 
+        {
+			objName = (MString*) Marshal.AllocHGlobal(sizeof(MString));
+			Module.MString_Construct(objName,name);
+			objType = ObjectType ;
+		}
+		/// <summary>
+		/// Reads the DACL or the SACL into a new list whose commits are written back by WriteList.
+		/// </summary>
+		internal unsafe AccessList ReadList(bool bDacl ) 
+        {
+			uint secInfo = bDacl ? Win32.DACL_SECURITY_INFORMATION : Win32.SACL_SECURITY_INFORMATION;
+			Win32 ._ACL* pAcl = null;
+			Win32 ._ACL** ppDacl = bDacl ? &pAcl : null;
+			Win32 ._ACL** ppSacl = bDacl ? null : &pAcl;
+			uint rslt = 0;
+			SecurityDescriptorBuffer sd;
+			CAccessToken token;
+			Module.SecurityDescriptorBuffer_Construct(&sd,0);
+			if(!bDacl ) {
+				EnableSecurityPrivilege(&token);
+			}
+			try {
+				void** ppSD = (void**) Module.SecurityDescriptorBuffer_Address(&sd);
+				if(objHandle == IntPtr.Zero ) {
+					rslt = Module.GetNamedSecurityInfoA(objName->Str,(int)objType,secInfo,null,null,ppDacl,ppSacl,ppSD);
+				}
+				else {
+					rslt = Module.GetSecurityInfo(objHandle.ToPointer(),(int)objType,secInfo,null,null,ppDacl,ppSacl,ppSD);
+				}
+				if(rslt != 0 ) {
+					throw new System.ComponentModel.Win32Exception((int)rslt);
+				}
+				AccessList list = bDacl ? new PermissionsList(pAcl) : (AccessList) new AuditingList(pAcl);
+				list.OnAclChange = WriteList;
+				return list;
+			}
+			finally {
+				if(!bDacl ) {
+					Module.CAccessToken_Destroy(&token);
+				}
+				Module.SecurityDescriptorBuffer_Destroy(&sd);
+			}
+		}
+		internal unsafe void WriteList(AccessList acl ) 
+        {
+			if(acl.isDacl ) {
+				SetInfo(Win32.DACL_SECURITY_INFORMATION,null,null,acl.m_pAcl,null);
+				return;
+			}
+			CAccessToken token;
+			EnableSecurityPrivilege(&token);
+			try {
+				SetInfo(Win32.SACL_SECURITY_INFORMATION,null,null,null,acl.m_pAcl);
+			}
+			finally {
+				Module.CAccessToken_Destroy(&token);
+			}
+		}
+		/// <summary>
+		/// A SACL is read or written only with SeSecurityPrivilege enabled on the thread's token;
+		/// CAccessToken_Destroy ends it.
+		/// </summary>
+		internal static unsafe void EnableSecurityPrivilege(CAccessToken* token ) 
+        {
+			MString name;
+			Win32 ._TOKEN_PRIVILEGES tp = new Win32 ._TOKEN_PRIVILEGES();
+			Module.CAccessToken_Construct(token);
+			Module.MString_Construct(&name,Win32.SE_SECURITY_NAME);
+			tp.PrivilegeCount = 1;
+			tp.Privileges.Attributes = Win32.SE_PRIVILEGE_ENABLED;
+			Module.LookupPrivilegeValueA(null,Module.MString_ToPointer(&name),&tp.Privileges.Luid);
+			Module.MString_Destroy(&name);
+			Module.AdjustTokenPrivileges(token->m_hToken,0,&tp,0,null,null);
+		}
+		public PermissionsList Permissions 
+        {
+			get {
+				if(perms == null ) {
+					perms = (PermissionsList) ReadList(true);
+				}
+				return perms;
+			}
+		}
+		public AuditingList Auditing 
+        {
+			get {
+				if(audit == null ) {
+					audit = (AuditingList) ReadList(false);
+				}
+				return audit;
+			}
+		}
 		public virtual unsafe new object Clone() 
         {
 			SecuredObject newObj = null;
 			if(objHandle == IntPtr.Zero ) {
-				IntPtr pName = default (IntPtr );
-				// The name pointer is passed as the handle, so the clone is addressed by handle
-				// rather than by name.
-				pName = new IntPtr(objName);
-				newObj = new SecuredObject(pName,objType);
+				newObj = new SecuredObject(new string(objName->Str),objType);
 			}
 			else {
 				newObj = new SecuredObject(objHandle,objType);

@@ -168,6 +168,49 @@ namespace bralavo
             public static WindowsUser Replicator;
             public static WindowsUser RasServers;
             public static WindowsUser PreW2KAccess;
+
+            /// <summary>
+            /// Builds each SID once; auth[n] is the identifier authority n, 5 being NT.
+            /// </summary>
+            static WellKnownIdentities()
+            {
+                Win32._SID_IDENTIFIER_AUTHORITY* auth = stackalloc Win32._SID_IDENTIFIER_AUTHORITY[6];
+                for (byte i = 0; i < 6; i++)
+                {
+                    auth[i].Value[5] = i;
+                }
+                Null = new WindowsUser(&auth[0], 0);
+                World = new WindowsUser(&auth[1], 0);
+                Local = new WindowsUser(&auth[2], 0);
+                CreatorOwner = new WindowsUser(&auth[3], 0);
+                CreatorGroup = new WindowsUser(&auth[3], 1);
+                CreatorOwnerServer = new WindowsUser(&auth[3], 2);
+                CreatorGroupServer = new WindowsUser(&auth[3], 3);
+                Dialup = new WindowsUser(&auth[5], 1);
+                Network = new WindowsUser(&auth[5], 2);
+                Batch = new WindowsUser(&auth[5], 3);
+                Interactive = new WindowsUser(&auth[5], 4);
+                Service = new WindowsUser(&auth[5], 6);
+                AnonymousLogon = new WindowsUser(&auth[5], 7);
+                Proxy = new WindowsUser(&auth[5], 8);
+                ServerLogon = new WindowsUser(&auth[5], 9);
+                Self = new WindowsUser(&auth[5], 10);
+                AuthenticatedUser = new WindowsUser(&auth[5], 11);
+                RestrictedCode = new WindowsUser(&auth[5], 12);
+                TerminalServer = new WindowsUser(&auth[5], 13);
+                System = new WindowsUser(&auth[5], 18);
+                Admins = new WindowsUser(&auth[5], 32, 544);
+                Users = new WindowsUser(&auth[5], 32, 545);
+                Guests = new WindowsUser(&auth[5], 32, 546);
+                PowerUsers = new WindowsUser(&auth[5], 32, 547);
+                AccountOps = new WindowsUser(&auth[5], 32, 548);
+                SystemOps = new WindowsUser(&auth[5], 32, 549);
+                PrintOps = new WindowsUser(&auth[5], 32, 550);
+                BackupOps = new WindowsUser(&auth[5], 32, 551);
+                Replicator = new WindowsUser(&auth[5], 32, 552);
+                RasServers = new WindowsUser(&auth[5], 32, 553);
+                PreW2KAccess = new WindowsUser(&auth[5], 32, 554);
+            }
         }
 
         public unsafe string AccountName

@@ -13,6 +13,11 @@ namespace bralavo
     internal unsafe struct MString
     {
         internal void* m_p;
+
+        internal sbyte* Str
+        {
+            get { return (sbyte*)m_p; }
+        }
     }
 
     /// <summary>
@@ -69,6 +74,12 @@ internal unsafe partial class Module
     /// bytes added when a buffer grows.
     /// </summary>
     private const uint LMEM_ZEROINIT = 64;
+    /// <summary>
+    /// Sizes of the sub-authority arrays that the WindowsUser constructors fill, each
+    /// SID_MAX_SUB_AUTHORITIES.
+    /// </summary>
+    internal const uint SID_MAX_SUB_AUTHORITIES1 = 15;
+    internal const uint SID_MAX_SUB_AUTHORITIES2 = 15;
 
     [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Ansi)]
     public static extern int CopySid(uint nDestinationSidLength, void* pDestinationSid, void* pSourceSid);
@@ -159,8 +170,6 @@ internal unsafe partial class Module
     public static extern void* LocalReAlloc(void* hMem, uint uBytes, uint uFlags);
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Ansi)]
     public static extern void* LocalAlloc(uint uFlags, uint uBytes);
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    public static extern int NativeHelper(void* handle, uint type, void* data);
 
     /// <summary>
     /// Frees the ANSI copy but leaves m_p set. Callers must overwrite m_p, as Assign does, or stop
@@ -561,5 +570,36 @@ internal unsafe partial class Module
     {
         LocalFree(p->m_p);
         p->m_p = null;
+    }
+
+    /// <summary>
+    /// A LocalAlloc copy of the SID, or null for null.
+    /// </summary>
+    public static Win32._SID* CopySid1(Win32._SID* pSid)
+    {
+        if (pSid == null)
+        {
+            return null;
+        }
+        uint size = GetLengthSid(pSid);
+        SidBuffer sid;
+        SidBuffer_Construct(&sid, (int)size);
+        CopySid(size, SidBuffer_GetPointer(&sid), pSid);
+        return SidBuffer_Release(&sid);
+    }
+
+    /// <summary>
+    /// A LocalAlloc copy of the ACL's AclSize bytes. A null list stays null.
+    /// </summary>
+    public static Win32._ACL* CopyAcl(Win32._ACL* pAcl)
+    {
+        if (pAcl == null)
+        {
+            return null;
+        }
+        AclBuffer acl;
+        AclBuffer_Construct(&acl, pAcl->AclSize);
+        memcpy(AclBuffer_GetPointer(&acl), pAcl, pAcl->AclSize);
+        return AclBuffer_Release(&acl);
     }
 }
