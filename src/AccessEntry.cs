@@ -34,10 +34,14 @@ namespace bralavo {
 		internal unsafe AccessEntry(Win32 ._EXPLICIT_ACCESS_A * pAce ) 
         {
 			m_rights = (AccessRights) pAce->grfAccessPermissions;
-			// grfInheritance and grfAccessMode are truncated to a byte to fit the byte-sized
-			// enums.
+			// grfInheritance is truncated to a byte to fit the byte-sized enum; the access mode is
+			// not an ACE type code, so it is mapped to the type of the ACE it produces.
 			m_inheritance = (AceInheritanceFlags) (byte)pAce->grfInheritance;
-			m_type = (AceType)(byte)pAce->grfAccessMode;
+			m_type = pAce->grfAccessMode switch {
+				Win32.GRANT_ACCESS or Win32.SET_ACCESS => AceType.AccessAllowed,
+				Win32.DENY_ACCESS => AceType.AccessDenied,
+				Win32.SET_AUDIT_SUCCESS or Win32.SET_AUDIT_FAILURE => AceType.SystemAudit,
+				_ => AceType.Undefined };
 			m_trustee = new WindowsUser(pAce->Trustee.ptstrName );
 		}
 		[return: MarshalAs(UnmanagedType.U1)]

@@ -261,10 +261,10 @@ namespace bralavo
                 {
                     GetSidInfo();
                 }
-                // The name is returned unchanged when it already begins with the domain. Otherwise
-                // the domain is prefixed. For example, domain "CORP" and name "alice" give
-                // "CORP\alice".
-                if (m_strAccountName.StartsWith(m_strDomain))
+                // The name is returned unchanged when the domain is empty or the name already begins
+                // with the domain and a backslash. Otherwise the domain is prefixed. For example,
+                // domain "CORP" and name "alice" give "CORP\alice".
+                if (m_strDomain.Length == 0 || m_strAccountName.StartsWith(m_strDomain + "\\"))
                 {
                     return m_strAccountName;
                 }

@@ -75,6 +75,10 @@ internal unsafe partial class Module
     /// </summary>
     private const uint LMEM_ZEROINIT = 64;
     /// <summary>
+    /// Lets LocalReAlloc move a fixed block that cannot grow in place.
+    /// </summary>
+    private const uint LMEM_MOVEABLE = 2;
+    /// <summary>
     /// Sizes of the sub-authority arrays that the WindowsUser constructors fill, each
     /// SID_MAX_SUB_AUTHORITIES.
     /// </summary>
@@ -290,7 +294,7 @@ internal unsafe partial class Module
     /// </summary>
     public static Win32._SID* SidBuffer_Resize(SidBuffer* p, int size)
     {
-        p->m_p = LocalReAlloc(p->m_p, (uint)size, LMEM_ZEROINIT);
+        p->m_p = LocalReAlloc(p->m_p, (uint)size, LMEM_MOVEABLE | LMEM_ZEROINIT);
         Win32._SID* buffer = (Win32._SID*)p->m_p;
         return buffer;
     }
@@ -348,7 +352,7 @@ internal unsafe partial class Module
 
     public static sbyte* CharBuffer_Resize(CharBuffer* p, int size)
     {
-        p->m_p = LocalReAlloc(p->m_p, (uint)size, LMEM_ZEROINIT);
+        p->m_p = LocalReAlloc(p->m_p, (uint)size, LMEM_MOVEABLE | LMEM_ZEROINIT);
         sbyte* buffer = (sbyte*)p->m_p;
         return buffer;
     }
