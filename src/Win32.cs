@@ -78,6 +78,10 @@ namespace bralavo
         internal const int SET_AUDIT_SUCCESS = 5;
         internal const int SET_AUDIT_FAILURE = 6;
 
+        /// <summary>
+        /// Size of the sub-authority arrays that the WindowsUser constructors fill.
+        /// </summary>
+        internal const int SID_MAX_SUB_AUTHORITIES = 15;
         internal const int TokenUser = 1;
         internal const uint SE_PRIVILEGE_ENABLED = 0x2;
         internal const string SE_SECURITY_NAME = "SeSecurityPrivilege";

@@ -66,7 +66,7 @@ namespace bralavo
             m_pSid = null;
             // A new int array is already zeroed, so Initialize changes nothing. Sub-authorities
             // beyond the first two stay 0.
-            subAuthorities = new int[(int)Module.SID_MAX_SUB_AUTHORITIES1];
+            subAuthorities = new int[Win32.SID_MAX_SUB_AUTHORITIES];
             subAuthorities.Initialize();
             subAuthorities[0] = subAuthority1;
             subAuthorities[1] = subAuthority2;
@@ -79,7 +79,7 @@ namespace bralavo
             m_pSid = null;
             // Only the first sub-authority is set. The others keep the zero they get when the
             // array is created.
-            subAuthorities = new int[(int)Module.SID_MAX_SUB_AUTHORITIES2];
+            subAuthorities = new int[Win32.SID_MAX_SUB_AUTHORITIES];
             subAuthorities.Initialize();
             subAuthorities[0] = subAuthority1;
             Load(sidIdentifierAuthority, subAuthorities);
@@ -103,7 +103,7 @@ namespace bralavo
         /// </summary>
         internal unsafe bool Copy(Win32._SID* pSid)
         {
-            this.m_pSid = Module.CopySid1(pSid);
+            this.m_pSid = Module.CopySid(pSid);
             return m_pSid != null;
         }
 

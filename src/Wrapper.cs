@@ -78,12 +78,6 @@ internal unsafe partial class Module
     /// Lets LocalReAlloc move a fixed block that cannot grow in place.
     /// </summary>
     private const uint LMEM_MOVEABLE = 2;
-    /// <summary>
-    /// Sizes of the sub-authority arrays that the WindowsUser constructors fill, each
-    /// SID_MAX_SUB_AUTHORITIES.
-    /// </summary>
-    internal const uint SID_MAX_SUB_AUTHORITIES1 = 15;
-    internal const uint SID_MAX_SUB_AUTHORITIES2 = 15;
 
     [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Ansi)]
     public static extern int CopySid(uint nDestinationSidLength, void* pDestinationSid, void* pSourceSid);
@@ -579,7 +573,7 @@ internal unsafe partial class Module
     /// <summary>
     /// A LocalAlloc copy of the SID, or null for null.
     /// </summary>
-    public static Win32._SID* CopySid1(Win32._SID* pSid)
+    public static Win32._SID* CopySid(Win32._SID* pSid)
     {
         if (pSid == null)
         {
