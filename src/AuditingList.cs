@@ -5,8 +5,7 @@ namespace bralavo {
 		public override unsafe object Clone() {
 			// The clone gets its own ACL copy and no change handler, so its edits are not written
 			// back.
-			AuditingList p = new AuditingList(m_pAcl);
-			return p;
+			return new AuditingList(m_pAcl);
 		}
 		/// <summary>
 		/// Only trustee, rights and inheritance are passed; the entry's Type is ignored.

@@ -5,8 +5,7 @@ namespace bralavo {
 		public override unsafe object Clone() {
 			// The constructor copies m_pAcl, so the clone owns separate memory and has no change
 			// handler.
-			PermissionsList p = new PermissionsList(m_pAcl);
-			return p;
+			return new PermissionsList(m_pAcl);
 		}
 		/// <summary>
 		/// Wrapper taking fields from an entry; the entry's Type is not passed.

@@ -13,14 +13,12 @@ namespace bralavo {
 			, Win32 ._SID* pGroup , Win32 ._ACL* pDacl , Win32 ._ACL* pSacl )
         {
 			uint rslt = 0;
-			// The Windows object-type code passed to both Set calls.
-			int n = (int)objType;
 			// With no handle the object is addressed by its ANSI name.
 			if(objHandle == IntPtr.Zero ) {
-				rslt = Module.SetNamedSecurityInfoA(objName->Str,n ,secInfo,pOwner,pGroup,pDacl,pSacl);
+				rslt = Module.SetNamedSecurityInfoA(objName->Str,(int)objType,secInfo,pOwner,pGroup,pDacl,pSacl);
 			}
 			else {
-				rslt = Module.SetSecurityInfo(objHandle.ToPointer(),n,secInfo,pOwner,pGroup,pDacl,pSacl);
+				rslt = Module.SetSecurityInfo(objHandle.ToPointer(),(int)objType,secInfo,pOwner,pGroup,pDacl,pSacl);
 			}
 			// Both calls return a Win32 error code; any nonzero result becomes a Win32Exception.
 			if(rslt != 0 ) {
@@ -65,7 +63,7 @@ namespace bralavo {
 				if(rslt != 0 ) {
 					throw new System.ComponentModel.Win32Exception((int)rslt);
 				}
-				AccessList list = bDacl ? new PermissionsList(pAcl) : (AccessList) new AuditingList(pAcl);
+				AccessList list = bDacl ? new PermissionsList(pAcl) : new AuditingList(pAcl);
 				list.OnAclChange = WriteList;
 				return list;
 			}

@@ -64,10 +64,8 @@ namespace bralavo
         {
             int[] subAuthorities;
             m_pSid = null;
-            // A new int array is already zeroed, so Initialize changes nothing. Sub-authorities
-            // beyond the first two stay 0.
+            // A new int array is already zeroed, so sub-authorities beyond the first two stay 0.
             subAuthorities = new int[Win32.SID_MAX_SUB_AUTHORITIES];
-            subAuthorities.Initialize();
             subAuthorities[0] = subAuthority1;
             subAuthorities[1] = subAuthority2;
             Load(sidIdentifierAuthority, subAuthorities);
@@ -80,7 +78,6 @@ namespace bralavo
             // Only the first sub-authority is set. The others keep the zero they get when the
             // array is created.
             subAuthorities = new int[Win32.SID_MAX_SUB_AUTHORITIES];
-            subAuthorities.Initialize();
             subAuthorities[0] = subAuthority1;
             Load(sidIdentifierAuthority, subAuthorities);
         }
@@ -127,8 +124,7 @@ namespace bralavo
         /// </summary>
         unsafe public virtual object Clone()
         {
-            WindowsUser user = new WindowsUser(m_pSid);
-            return user;
+            return new WindowsUser(m_pSid);
         }
 
         /// <summary>

@@ -177,9 +177,7 @@ internal unsafe partial class Module
     {
         if (p->m_p != null)
         {
-            IntPtr ptr;
-            ptr = new IntPtr(p->m_p);
-            Marshal.FreeHGlobal(ptr);
+            Marshal.FreeHGlobal(new IntPtr(p->m_p));
         }
     }
 
@@ -201,14 +199,12 @@ internal unsafe partial class Module
 
     public static sbyte* MString_GetBuffer(MString* p)
     {
-        sbyte* buffer = (sbyte*)p->m_p;
-        return buffer;
+        return (sbyte*)p->m_p;
     }
 
     public static sbyte* MString_ToPointer(MString* p)
     {
-        sbyte* buffer = (sbyte*)p->m_p;
-        return buffer;
+        return (sbyte*)p->m_p;
     }
 
     /// <summary>
@@ -219,12 +215,8 @@ internal unsafe partial class Module
     public static MString* MString_Assign(MString* p, string s)
     {
         MString_Free(p);
-        IntPtr ptr;
-        ptr = Marshal.StringToHGlobalAnsi(s);
-        p->m_p = ptr.ToPointer();
-        MString* result;
-        result = p;
-        return result;
+        p->m_p = Marshal.StringToHGlobalAnsi(s).ToPointer();
+        return p;
     }
 
     /// <summary>
@@ -289,8 +281,7 @@ internal unsafe partial class Module
     public static Win32._SID* SidBuffer_Resize(SidBuffer* p, int size)
     {
         p->m_p = LocalReAlloc(p->m_p, (uint)size, LMEM_MOVEABLE | LMEM_ZEROINIT);
-        Win32._SID* buffer = (Win32._SID*)p->m_p;
-        return buffer;
+        return (Win32._SID*)p->m_p;
     }
 
     /// <summary>
@@ -300,20 +291,17 @@ internal unsafe partial class Module
     {
         Win32._SID* buffer = (Win32._SID*)p->m_p;
         p->m_p = null;
-        Win32._SID* result = buffer;
-        return result;
+        return buffer;
     }
 
     public static Win32._SID* SidBuffer_Get(SidBuffer* p)
     {
-        Win32._SID* buffer = (Win32._SID*)p->m_p;
-        return buffer;
+        return (Win32._SID*)p->m_p;
     }
 
     public static void* SidBuffer_GetPointer(SidBuffer* p)
     {
-        void* buffer = p->m_p;
-        return buffer;
+        return p->m_p;
     }
 
     /// <summary>
@@ -322,8 +310,7 @@ internal unsafe partial class Module
     /// </summary>
     public static Win32._SID** SidBuffer_Address(SidBuffer* p)
     {
-        SidBuffer* pp = p;
-        return (Win32._SID**)pp;
+        return (Win32._SID**)p;
     }
 
     /// <summary>
@@ -347,14 +334,12 @@ internal unsafe partial class Module
     public static sbyte* CharBuffer_Resize(CharBuffer* p, int size)
     {
         p->m_p = LocalReAlloc(p->m_p, (uint)size, LMEM_MOVEABLE | LMEM_ZEROINIT);
-        sbyte* buffer = (sbyte*)p->m_p;
-        return buffer;
+        return (sbyte*)p->m_p;
     }
 
     public static sbyte* CharBuffer_Get(CharBuffer* p)
     {
-        sbyte* buffer = (sbyte*)p->m_p;
-        return buffer;
+        return (sbyte*)p->m_p;
     }
 
     /// <summary>
@@ -363,8 +348,7 @@ internal unsafe partial class Module
     /// </summary>
     public static sbyte** CharBuffer_Address(CharBuffer* p)
     {
-        CharBuffer* pp = p;
-        return (sbyte**)pp;
+        return (sbyte**)p;
     }
 
     public static AclBuffer* AclBuffer_Construct(AclBuffer* p, int size)
@@ -389,20 +373,17 @@ internal unsafe partial class Module
     {
         Win32._ACL* buffer = (Win32._ACL*)p->m_p;
         p->m_p = null;
-        Win32._ACL* result = buffer;
-        return result;
+        return buffer;
     }
 
     public static Win32._ACL* AclBuffer_Get(AclBuffer* p)
     {
-        Win32._ACL* buffer = (Win32._ACL*)p->m_p;
-        return buffer;
+        return (Win32._ACL*)p->m_p;
     }
 
     public static void* AclBuffer_GetPointer(AclBuffer* p)
     {
-        void* buffer = p->m_p;
-        return buffer;
+        return p->m_p;
     }
 
     /// <summary>
@@ -411,8 +392,7 @@ internal unsafe partial class Module
     /// </summary>
     public static Win32._ACL** AclBuffer_Address(AclBuffer* p)
     {
-        AclBuffer* pp = p;
-        return (Win32._ACL**)pp;
+        return (Win32._ACL**)p;
     }
 
     /// <summary>
@@ -436,14 +416,12 @@ internal unsafe partial class Module
 
     public static void* TokenUserBuffer_GetPointer(TokenUserBuffer* p)
     {
-        void* buffer = p->m_p;
-        return buffer;
+        return p->m_p;
     }
 
     public static Win32._TOKEN_USER* TokenUserBuffer_Get(TokenUserBuffer* p)
     {
-        Win32._TOKEN_USER* buffer = (Win32._TOKEN_USER*)p->m_p;
-        return buffer;
+        return (Win32._TOKEN_USER*)p->m_p;
     }
 
     public static SecurityDescriptorBuffer* SecurityDescriptorBuffer_Construct(SecurityDescriptorBuffer* p, int size)
@@ -478,14 +456,12 @@ internal unsafe partial class Module
     {
         Win32._SECURITY_DESCRIPTOR* buffer = (Win32._SECURITY_DESCRIPTOR*)p->m_p;
         p->m_p = null;
-        Win32._SECURITY_DESCRIPTOR* result = buffer;
-        return result;
+        return buffer;
     }
 
     public static void* SecurityDescriptorBuffer_GetPointer(SecurityDescriptorBuffer* p)
     {
-        void* buffer = p->m_p;
-        return buffer;
+        return p->m_p;
     }
 
     /// <summary>
@@ -494,8 +470,7 @@ internal unsafe partial class Module
     /// </summary>
     public static Win32._SECURITY_DESCRIPTOR** SecurityDescriptorBuffer_Address(SecurityDescriptorBuffer* p)
     {
-        SecurityDescriptorBuffer* pp = p;
-        return (Win32._SECURITY_DESCRIPTOR**)pp;
+        return (Win32._SECURITY_DESCRIPTOR**)p;
     }
 
     /// <summary>
@@ -504,8 +479,7 @@ internal unsafe partial class Module
     public static Win32._SID* SidBuffer_Allocate(SidBuffer* p, int size)
     {
         p->m_p = LocalAlloc(LMEM_ZEROINIT, (uint)size);
-        Win32._SID* buffer = (Win32._SID*)p->m_p;
-        return buffer;
+        return (Win32._SID*)p->m_p;
     }
 
     /// <summary>
@@ -521,8 +495,7 @@ internal unsafe partial class Module
     public static sbyte* CharBuffer_Allocate(CharBuffer* p, int size)
     {
         p->m_p = LocalAlloc(LMEM_ZEROINIT, (uint)size);
-        sbyte* buffer = (sbyte*)p->m_p;
-        return buffer;
+        return (sbyte*)p->m_p;
     }
 
     public static void CharBuffer_Free(CharBuffer* p)
@@ -534,8 +507,7 @@ internal unsafe partial class Module
     public static Win32._ACL* AclBuffer_Allocate(AclBuffer* p, int size)
     {
         p->m_p = LocalAlloc(LMEM_ZEROINIT, (uint)size);
-        Win32._ACL* buffer = (Win32._ACL*)p->m_p;
-        return buffer;
+        return (Win32._ACL*)p->m_p;
     }
 
     public static void AclBuffer_Free(AclBuffer* p)
@@ -547,8 +519,7 @@ internal unsafe partial class Module
     public static Win32._TOKEN_USER* TokenUserBuffer_Allocate(TokenUserBuffer* p, int size)
     {
         p->m_p = LocalAlloc(LMEM_ZEROINIT, (uint)size);
-        Win32._TOKEN_USER* buffer = (Win32._TOKEN_USER*)p->m_p;
-        return buffer;
+        return (Win32._TOKEN_USER*)p->m_p;
     }
 
     public static void TokenUserBuffer_Free(TokenUserBuffer* p)
@@ -560,8 +531,7 @@ internal unsafe partial class Module
     public static Win32._SECURITY_DESCRIPTOR* SecurityDescriptorBuffer_Allocate(SecurityDescriptorBuffer* p, int size)
     {
         p->m_p = LocalAlloc(LMEM_ZEROINIT, (uint)size);
-        Win32._SECURITY_DESCRIPTOR* buffer = (Win32._SECURITY_DESCRIPTOR*)p->m_p;
-        return buffer;
+        return (Win32._SECURITY_DESCRIPTOR*)p->m_p;
     }
 
     public static void SecurityDescriptorBuffer_Free(SecurityDescriptorBuffer* p)
