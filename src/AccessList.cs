@@ -21,7 +21,7 @@ namespace bralavo {
 		/// Snapshot filled by GetEnumerator; it is not kept in step with later edits.
 		/// </summary>
 		internal AccessEntry []aces;
-		public abstract new object Clone();
+		public abstract object Clone();
 		
         internal unsafe AccessList(Win32 ._ACL* pAcl, [MarshalAs(UnmanagedType.U1)] bool bDacl) 
         {

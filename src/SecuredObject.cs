@@ -123,7 +123,7 @@ namespace bralavo {
 				return audit;
 			}
 		}
-		public virtual unsafe new object Clone() 
+		public virtual unsafe object Clone() 
         {
 			SecuredObject newObj = null;
 			if(objHandle == IntPtr.Zero ) {
